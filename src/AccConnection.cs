@@ -92,7 +92,7 @@ namespace OBRELIA.Easykey.Hybrid
         {
             var responseCode = SendRawAccCommand(data);
             // A NAK fails right here, before any detached reply is awaited.
-            if (responseCode != AccResponse.AccAck)
+            if (responseCode != AccResponse.Ack)
                 throw new AccNAKException();
 
             // Smart locks give no detached text reply, so this returns null after the ACK and the

@@ -9,7 +9,7 @@ namespace OBRELIA.Easykey.Hybrid
         {
             // Code page 850 is used so that accented question texts keep single-byte characters;
             // the length byte is 6 plus this byte count.
-            var dataBytes = Encoding.GetEncoding(850).GetBytes(data);
+            var dataBytes = CodePagesEncodingProvider.Instance.GetEncoding(850).GetBytes(data);
             return EasykeyProtocol.CreateCommand(CommandSets.MEKCommand.AccCommand,
                 (byte) (6 + dataBytes.Length),
                 moduleAddress, dataBytes);

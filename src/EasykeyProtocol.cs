@@ -9,7 +9,7 @@ namespace OBRELIA.Easykey.Hybrid
         /// Frame layout: start byte 42, a length byte, a 16-bit big-endian module address, the
         /// command, the payload, and a checksum. Addresses above 0xFFFF lose their upper bits.
         /// </summary>
-        public static byte[] CreateCommand(MEKCommand command, byte lengthByte, uint moduleAddress, byte[] payload)
+        public static byte[] CreateCommand(MEKCommand command, byte lengthByte, uint moduleAddress, byte[] payload = null)
         {
             if (lengthByte == 0)
                 throw new ArgumentOutOfRangeException("lengthByte");

@@ -84,7 +84,7 @@ namespace OBRELIA.Easykey.Hybrid
         /// </summary>
         public static byte[] BuildSetRelaisAndLedCommand(uint moduleAddress, ModuleStatus status, CrashAndLedStatus crashAndLedConfig, BatteryState batteryConfig, bool repairMode, CrashLevelConfig crashLevel1Config = CrashLevelConfig.None, CrashLevelConfig crashLevel2Config = CrashLevelConfig.None, CrashLevelConfig crashLevel3Config = CrashLevelConfig.None)
         {
-            return CreateCommand(MEKCommand.SetRelaisAnsLed, 0x15, moduleAddress, new[]
+            return CreateCommand(MEKCommand.SetRelaisAnsLed, 0x15, moduleAddress, new byte[]
                                                                                             {
                                                                                                 (byte)status.RawStatus,
                                                                                                 (byte)crashAndLedConfig,

@@ -43,7 +43,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             {
                 //flashing first gen hardware
                 pageSize = PageSizeV1;
-                firmwareStream = firmwareBundle.FirmwareSmartLockV1;
+                firmwareStream = firmwareBundle.FirmwareSmartLockV1 == null ? null : new System.IO.MemoryStream(firmwareBundle.FirmwareSmartLockV1);
                 // Highest page index for Total, e.g. 256 pages of 128 bytes cover 32 KiB, and 512
                 // pages of 256 bytes cover 128 KiB.
                 highestPage = 255;
@@ -52,7 +52,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             {
                 //flashing atmega1284
                 pageSize = PageSizeAtMega1284;
-                firmwareStream = firmwareBundle.FirmwareAtMega1284;
+                firmwareStream = firmwareBundle.FirmwareAtMega1284 == null ? null : new System.IO.MemoryStream(firmwareBundle.FirmwareAtMega1284);
                 highestPage = 511;
             }
             if (firmwareStream == null)

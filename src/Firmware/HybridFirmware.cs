@@ -45,7 +45,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
         /// <exception cref="ModuleErrorException">On connection error, module not ready or other known issues.</exception>
         public void Flash(HybridConnection conn, out int fortschritt, out int total)
         {
-            if (conn?.SerialPort == null)
+            if (conn?.Stream.SerialPort == null)
             {
                 throw new ArgumentNullException("Firmware flasher requires connection with SerialPort set");
             }
@@ -86,14 +86,14 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             fortschritt = 0; // in case of empty file
             progress?.Invoke(this, EventArgs.Empty);
 
-            var wasBaud = conn.SerialPort.BaudRate;
-            var wasStopBits = conn.SerialPort.StopBits;
+            var wasBaud = conn.Stream.SerialPort.BaudRate;
+            var wasStopBits = conn.Stream.SerialPort.StopBits;
             try
             {
                 // The transfer runs at 9600 baud with one stop bit. The finally block restores the
                 // caller's settings even when an exception is thrown.
-                conn.SerialPort.StopBits = 1;
-                conn.SerialPort.BaudRate = 9600;
+                conn.Stream.SerialPort.StopBits = 1;
+                conn.Stream.SerialPort.BaudRate = 9600;
 
                 for (int i = 0; i < firmware.Count; i++)
                 {
@@ -118,11 +118,11 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                     // other than e, i or u uses up one attempt.
                     for (int retry = 1; retry <= 6; retry++)
                     {
-                        conn.Write(tx, 0, tx.Length);
+                        conn.Stream.Write(tx, 0, tx.Length);
                         try
                         {
                             // Immediately received echo and response code
-                            conn.ReadExact(resp, 0, tx.Length + 1);
+                            conn.Stream.ReadExact(resp, 0, tx.Length + 1);
 
                             // The simultaneously contained identify string that was sent after CC_EN leaves the device, must get removed.
                             string strDateiZeile = Encoding.ASCII.GetString(resp, 0, tx.Length + 1);
@@ -143,7 +143,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                                 // number of bytes again to fill the tail. After this, resp again
                                 // holds exactly tx.Length + 1 bytes of echo plus reply code.
                                 Array.Copy(resp, removedBtLoaderResponse, resp, 0, tx.Length + 1 - removedBtLoaderResponse);
-                                conn.ReadExact(resp, tx.Length + 1 - removedBtLoaderResponse, removedBtLoaderResponse);
+                                conn.Stream.ReadExact(resp, tx.Length + 1 - removedBtLoaderResponse, removedBtLoaderResponse);
                             }
                         }
                         catch
@@ -166,7 +166,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                         if (!echoValid)
                         {
                             log.Warn("Echo mismatch");
-                            conn.ClearInBuffer();
+                            conn.Stream.ClearInBuffer();
                             continue;
                         }
 
@@ -200,7 +200,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
 
                         // Clears leftover input after a failed attempt so the next read lines up
                         // with the resent line.
-                        conn.ClearInBuffer();
+                        conn.Stream.ClearInBuffer();
                     }
 
                     if (!success)
@@ -222,8 +222,8 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             }
             finally
             {
-                conn.SerialPort.BaudRate = wasBaud;
-                conn.SerialPort.StopBits = wasStopBits;
+                conn.Stream.SerialPort.BaudRate = wasBaud;
+                conn.Stream.SerialPort.StopBits = wasStopBits;
             }
         }
 

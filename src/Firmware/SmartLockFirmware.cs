@@ -17,20 +17,21 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
         public void Flash(HybridConnection conn, FirmwareBundle firmwareBundle)
         {
             Log.Info("Flash()");
-            conn.ActivateSmartLockBootloader();
+            conn.ActivateAtMegaBootloader();
 
-            // Only a first version byte of exactly 1 selects the 128-byte layout. Any other value
-            // selects the 256-byte page and the V2 image.
-            bool smartLockV1 = conn.SmartLockBootloaderGetVersion()[0] == 1;
+            // Only major version 1 selects the 128-byte layout. Any other value selects the
+            // 256-byte page and the AtMega1284 image.
+            bool smartLockV1 = conn.AtMegaBootloaderGetVersion() == BootloaderType.SMARTLOCK_V1;
             int pageSize = smartLockV1 ? PageSizeV1 : PageSizeV2;
-            System.IO.MemoryStream currentFirmware = smartLockV1 ? firmwareBundle.FirmwareSmartLock : firmwareBundle.FirmwareSmartLockV2;
+            byte[] currentImage = smartLockV1 ? firmwareBundle.FirmwareSmartLockV1 : firmwareBundle.FirmwareAtMega1284;
 
             // The bundle may carry an image for only one bootloader version. Failing here happens
             // before any page is written.
-            if (currentFirmware == null)
+            if (currentImage == null)
             {
                 throw new System.ArgumentException("No matching firmware for SmartLock version given");
             }
+            var currentFirmware = new System.IO.MemoryStream(currentImage);
 
             byte pageIndex = 0;
             // This is a fixed denominator for progress reports, not the real page count of the
@@ -87,7 +88,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                 {
                     try
                     {
-                        conn.SmartLockBootloaderProgramPage(pageIndex, buffer);
+                        conn.AtMegaBootloaderProgramPage(pageIndex, buffer, false);
                         pageIndex++;
                         retryException = null;
                         break;
@@ -109,7 +110,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             }
 
             Log.InfoFormat("Flashed {0} pages successfully, starting app...", pageIndex);
-            conn.SmartLockBootloaderStartApp();
+            conn.AtMegaBootloaderStartApp();
         }
     }
 }
