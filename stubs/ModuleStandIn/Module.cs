@@ -27,6 +27,7 @@ namespace ModuleStandIn
         private Stream _stream;
         private Action _afterReply;
         private volatile bool _uploading;
+        private volatile int _bootloaderSession;
         private DateTime _clockSetTo = DateTime.UtcNow;
         private DateTime _clockSetAt = DateTime.UtcNow;
 
@@ -95,15 +96,16 @@ namespace ModuleStandIn
         /// </summary>
         public int Listen(int port)
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            _listener = listener;
             new Thread(() =>
             {
                 try
                 {
                     while (true)
                     {
-                        using (var client = _listener.AcceptTcpClient())
+                        using (var client = listener.AcceptTcpClient())
                             Serve(client.GetStream());
                     }
                 }
@@ -114,7 +116,7 @@ namespace ModuleStandIn
                 {
                 }
             }) { IsBackground = true }.Start();
-            return ((IPEndPoint)_listener.LocalEndpoint).Port;
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         public void Stop()
@@ -153,11 +155,9 @@ namespace ModuleStandIn
                         HandleHexRecord(input);
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is NotSupportedException)
             {
-            }
-            catch (ObjectDisposedException)
-            {
+                // the connection was closed
             }
         }
 
@@ -258,7 +258,7 @@ namespace ModuleStandIn
                 case MEKCommand.GetModuleAddress:
                     return BigEndian(Address, 2);
                 case MEKCommand.ProgramModuleAddress:
-                    _afterReply = () => Address = (uint)(p[0] * 256 + p[1]);
+                    Address = (uint)(p[0] * 256 + p[1]);
                     return Empty;
                 case MEKCommand.ReadEEProm7Byte:
                     return Cell(Cells7, p, 7);
@@ -373,7 +373,7 @@ namespace ModuleStandIn
                         return null;
                     }
                     if (Capabilities.IsSmartLock() || Capabilities.IsMEKHybrid())
-                        _afterReply = () => Mode = ModuleMode.AtMegaBootloader;
+                        Mode = ModuleMode.AtMegaBootloader;
                     return Empty;
                 default:
                     return null;
@@ -413,11 +413,12 @@ namespace ModuleStandIn
             Mode = ModuleMode.HybridBootloader;
             _uploading = false;
             var identify = Encoding.ASCII.GetBytes(OldHybridBootloader ? "a18" : "a32");
+            var session = ++_bootloaderSession;
             new Thread(() =>
             {
                 try
                 {
-                    while (Mode == ModuleMode.HybridBootloader)
+                    while (Mode == ModuleMode.HybridBootloader && session == _bootloaderSession)
                     {
                         lock (_writeLock)
                         {
@@ -457,9 +458,9 @@ namespace ModuleStandIn
             }
             if (code != 'o')
                 HexLines.Add(line);
-            Send(Encoding.ASCII.GetBytes(line + code));
             if (code == 'u')
                 Mode = ModuleMode.App;
+            Send(Encoding.ASCII.GetBytes(line + code));
         }
 
         private void HandleAtMegaFrame(Stream input)
@@ -506,8 +507,8 @@ namespace ModuleStandIn
                     Reply(frame, Empty, dataLength);
                     break;
                 case AtMegaBootloaderCommand.StartApp:
-                    Reply(frame, Empty, dataLength);
                     Mode = ModuleMode.App;
+                    Reply(frame, Empty, dataLength);
                     break;
                 case AtMegaBootloaderCommand.ProgramPage:
                     if (ProgramPageStatus == 0)
