@@ -23,7 +23,6 @@ namespace ModuleStandIn
         private static readonly byte[] Empty = new byte[0];
 
         private readonly object _writeLock = new object();
-        private TcpListener _listener;
         private Stream _stream;
         private Action _afterReply;
         private volatile bool _uploading;
@@ -98,7 +97,6 @@ namespace ModuleStandIn
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            _listener = listener;
             new Thread(() =>
             {
                 try
@@ -117,12 +115,6 @@ namespace ModuleStandIn
                 }
             }) { IsBackground = true }.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        public void Stop()
-        {
-            _listener?.Stop();
-            DropClient();
         }
 
         /// <summary>
