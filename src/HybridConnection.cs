@@ -1329,12 +1329,10 @@ namespace OBRELIA.Easykey.Hybrid
 				if (!ack)
 				{
 					System.Threading.Thread.Sleep(1500);
-					// Setting i to 0 and then letting the loop increment it means the restart
-					// resumes at line 1, not line 0, and the error message reports 0 as the cell.
-					i = 0; //Restart
 					if (--rpt == 0) //Abort
 						throw new ModuleErrorException(String.Format("Error transferring firmware at cell {0}/{1}", i,
 							firmwareLines.Count), null);
+					i = -1; //Restart at line 0 after the loop increment
 				}
 			}
 			if (progress != null)

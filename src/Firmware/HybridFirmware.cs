@@ -84,6 +84,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             // Assigned before the loop so the out parameter has a value even when the firmware
             // list is empty.
             fortschritt = 0; // in case of empty file
+            tryagain = 3;
             progress?.Invoke(this, EventArgs.Empty);
 
             var wasBaud = conn.Stream.SerialPort.BaudRate;
@@ -206,11 +207,9 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                     if (!success)
                     {
                         Thread.Sleep(1500);
-                        // When a line fails all six attempts, the whole firmware is restarted. The
-                        // loop increment then runs, so the next line sent is index 1, not 0.
-                        i = 0;
-                        // The tryagain budget is a field and is never reset inside Flash. Restarts
-                        // on a reused instance therefore count against the same three chances.
+                        // When a line fails all six attempts, the whole firmware is restarted at
+                        // line 0 (the loop increment follows).
+                        i = -1;
                         tryagain--;
                         if (tryagain == 0)
                         {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ModuleStandIn;
 using OBRELIA.Easykey.Hybrid.CommandSets;
 using OBRELIA.Easykey.Hybrid.Firmware;
@@ -68,26 +69,45 @@ namespace OBRELIA.Easykey.Hybrid.Tests
                 Assert.Equal(ModuleMode.App, module.Mode);
             }
             Assert.Equal((2, 3), (progress.Last().Progress, progress.Last().Total));
+        }
 
-            flasher.FirmwareBundle = Bundle(":0400000001020304F3");
-            Assert.Throws<ModuleErrorException>(() => flasher.Flash());
+        [Fact]
+        public void FailedHybridUploadRestartsAtLineZeroAndNamesTheFailingLine()
+        {
+            var module = new Module();
+            using var connection = StandIn.Connect(module);
+            connection.Stream.ReadTimeout = 300;
+            var flasher = new DirectHybridFirmwareFlasher { Connection = connection, FlashTypeF = true };
+            flasher.FirmwareBundle = Bundle(":0400000001020304F2\n:0400000001020304F3");
+            var error = Assert.Throws<ModuleErrorException>(() => flasher.Flash());
+            Assert.Equal("Error transferring firmware at cell 2/4", error.Message);
+            Assert.Equal(3, module.HexLines.Count(line => line == ":020000040000FA"));
+        }
+
+        /// <summary>
+        /// Serves the module on one end of a socat pty pair and opens the other end at 19200 baud.
+        /// </summary>
+        private static Process Pty(Module module, out SerialPortBase hostPort)
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/module pty,raw,echo=0,link={dir}/host");
+            for (var wait = 0; wait < 50 && !(File.Exists($"{dir}/module") && File.Exists($"{dir}/host")); wait++)
+                Thread.Sleep(100);
+            var modulePort = new SerialPortBase($"{dir}/module", 9600);
+            modulePort.Open();
+            new Thread(() => module.Serve(modulePort.BaseStream)) { IsBackground = true }.Start();
+            hostPort = new SerialPortBase($"{dir}/host", 19200);
+            hostPort.Open();
+            return socat;
         }
 
         [Fact]
         public void HybridFirmwareFlashesOverASerialPort()
         {
-            var dir = Directory.CreateTempSubdirectory().FullName;
-            using var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/module pty,raw,echo=0,link={dir}/host");
+            var module = new Module();
+            using var socat = Pty(module, out var hostPort);
             try
             {
-                for (var wait = 0; wait < 50 && !(File.Exists($"{dir}/module") && File.Exists($"{dir}/host")); wait++)
-                    Thread.Sleep(100);
-                var module = new Module();
-                var modulePort = new SerialPortBase($"{dir}/module", 9600);
-                modulePort.Open();
-                new Thread(() => module.Serve(modulePort.BaseStream)) { IsBackground = true }.Start();
-                var hostPort = new SerialPortBase($"{dir}/host", 19200);
-                hostPort.Open();
                 hostPort.StopBits = 2;
 
                 using var connection = new HybridConnection(hostPort);
@@ -106,6 +126,28 @@ namespace OBRELIA.Easykey.Hybrid.Tests
             finally
             {
                 socat.Kill();
+            }
+        }
+
+        [Fact]
+        public async Task ReusedHybridFirmwareFailsAgainOnASecondModule()
+        {
+            var firmware = new HybridFirmware { flashTypeF = true };
+            firmware.RegisterFirmwareFiles(Bundle(":0400000001020304F3"));
+            foreach (var module in new[] { new Module(), new Module() })
+            {
+                using var socat = Pty(module, out var hostPort);
+                try
+                {
+                    using var connection = new HybridConnection(hostPort);
+                    connection.Stream.ReadTimeout = 300;
+                    var flash = Task.Run(() => firmware.Flash(connection, out _, out _));
+                    await Assert.ThrowsAsync<ModuleErrorException>(() => flash.WaitAsync(TimeSpan.FromSeconds(30)));
+                }
+                finally
+                {
+                    socat.Kill();
+                }
             }
         }
 
