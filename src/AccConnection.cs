@@ -115,8 +115,10 @@ namespace OBRELIA.Easykey.Hybrid
         public virtual string SendRawAccCommandWithDetachedOkErrResponse(string data)
         {
             // The text after the "OK:" prefix is returned; any other reply, such as an error text,
-            // becomes a ModuleErrorException carrying that text.
+            // becomes a ModuleErrorException carrying that text. A smart lock's ACK alone gives null.
             var response = SendRawAccCommandWithDetachedResponse(data);
+            if (response == null)
+                return null;
             if (response.StartsWith("OK:"))
                 return response.Substring(3);
             else
@@ -129,6 +131,9 @@ namespace OBRELIA.Easykey.Hybrid
             var response = SendRawAccCommandWithDetachedResponse("HoldON;");
 
             var result = new AccGetStatusResponse();
+            // A smart lock sends no reply, so its status stays empty.
+            if (response == null)
+                return result;
 
             // The reply is a list of "key:value;" pairs; empty segments, such as the one after a
             // trailing ';', are skipped.

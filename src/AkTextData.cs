@@ -23,9 +23,9 @@ namespace OBRELIA.Easykey.Hybrid
         public byte ResultMode { get; set; }
 
         /// <summary>
-        /// Bytes written: the text id as 4 little-endian bytes, then 98 padded ASCII characters,
-        /// then the button and result mode bytes. Text longer than its width is not cut, which
-        /// changes the layout.
+        /// Bytes written: the text id as 4 little-endian bytes, then 98 padded code page 850
+        /// characters, then the button and result mode bytes. Text longer than its width is not
+        /// cut, which changes the layout.
         /// </summary>
         public void ToCrcBytes(Stream output)
         {
@@ -34,7 +34,7 @@ namespace OBRELIA.Easykey.Hybrid
             using (var wtr = new BinaryWriter(output, Encoding.ASCII, true))
             {
                 wtr.Write(MekmTextId);
-                wtr.Write(Encoding.ASCII.GetBytes($"{_questionText,-90}{NoText,-4}{YesText,-4}"));
+                wtr.Write(CodePagesEncodingProvider.Instance.GetEncoding(850).GetBytes($"{_questionText,-90}{NoText,-4}{YesText,-4}"));
                 wtr.Write(ButtonMode);
                 wtr.Write(ResultMode);
                 wtr.Flush();

@@ -1637,6 +1637,7 @@ namespace OBRELIA.Easykey.Hybrid
 							//shift msg to front, and continue reading
 							Array.Copy(responseBuffer, 6, responseBuffer, 0, totalReceived - 6);
 							totalReceived -= 6;
+							expectedLength = 2;
 							continue;
 						}
 						

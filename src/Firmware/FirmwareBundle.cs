@@ -70,8 +70,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
 
         /// <summary>
         /// Each line is one HEX record. The first record must be an Intel HEX extended linear
-        /// address record with upper address 0, or the image is rejected. An empty stream leaves no
-        /// first line to check.
+        /// address record with upper address 0, or the image is rejected, as is an empty stream.
         /// </summary>
         private static List<string> ReadAsLines(Stream firmwareStream)
         {
@@ -81,7 +80,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                 while (!sr.EndOfStream)
                     fw.Add(sr.ReadLine());
             }
-            if (!fw[0].Contains(":020000040000FA"))
+            if (fw.Count == 0 || !fw[0].Contains(":020000040000FA"))
                 throw new IOException("Firmware has wrong start sequence");
             return fw;
         }

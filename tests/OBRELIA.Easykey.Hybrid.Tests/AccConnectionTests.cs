@@ -1,5 +1,8 @@
+using System;
+using System.Linq;
 using System.Text;
 using ModuleStandIn;
+using OBRELIA.Easykey.Hybrid.Util.Crypto;
 using Xunit;
 
 namespace OBRELIA.Easykey.Hybrid.Tests
@@ -45,10 +48,27 @@ namespace OBRELIA.Easykey.Hybrid.Tests
                 $"AkTextData:LNb:2;QNb:01;Id:00043;QuT:{"Freins vérifiés?",-90};NegT:Non ;PosT:Oui ;BnCtl:0;RCtl:2;",
                 "AkTextEndReceive"
             }, _module.AccTexts);
-            Assert.Equal(0x81, _module.ReceivedFrames(CommandSets.MEKCommand.AccCommand)[1][5 + 49]);
+            var frames = _module.ReceivedFrames(CommandSets.MEKCommand.AccCommand);
+            Assert.Equal(0x81, frames[1][5 + 49]);
+            // The CRC must cover each text's id, its three texts as the module received them and
+            // the two mode bytes.
+            var received = new[] { german, french }.SelectMany((text, i) => BitConverter.GetBytes(text.MekmTextId)
+                .Concat(frames[i + 1].Skip(42).Take(90)).Concat(frames[i + 1].Skip(138).Take(4))
+                .Concat(frames[i + 1].Skip(148).Take(4)).Concat(new[] { text.ButtonMode, text.ResultMode }));
+            Assert.Equal(ObreliaCrc32.Calculate(received.ToArray()), crc);
 
             var error = Assert.Throws<ModuleErrorException>(() => connection.SendRawAccCommandWithDetachedOkErrResponse("Reboot;"));
             Assert.Equal("ERR:Reboot;", error.Message);
+        }
+
+        [Fact]
+        public void SmartLockAcknowledgesAccCommandsWithoutADetachedReply()
+        {
+            var smartLock = new Module(0x33, 0x08);
+            using var connection = StandIn.Connect(smartLock, s => new AccConnection(s));
+            Assert.Null(connection.AccAkTextEndReceive());
+            Assert.Equal(new[] { "AkTextEndReceive" }, smartLock.AccTexts);
+            Assert.Equal(default, connection.AccGetStatus());
         }
     }
 }
