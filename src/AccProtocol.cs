@@ -5,11 +5,14 @@ namespace OBRELIA.Easykey.Hybrid
 {
     public class AccProtocol
     {
+        // Code page 850 is used so that accented question texts keep single-byte characters; the
+        // AK text CRC is taken over the same bytes.
+        internal static readonly Encoding TextEncoding = CodePagesEncodingProvider.Instance.GetEncoding(850);
+
         public static byte[] CreateAccCommand(uint moduleAddress, string data)
         {
-            // Code page 850 is used so that accented question texts keep single-byte characters;
-            // the length byte is 6 plus this byte count.
-            var dataBytes = CodePagesEncodingProvider.Instance.GetEncoding(850).GetBytes(data);
+            // The length byte is 6 plus this byte count.
+            var dataBytes = TextEncoding.GetBytes(data);
             return EasykeyProtocol.CreateCommand(CommandSets.MEKCommand.AccCommand,
                 (byte) (6 + dataBytes.Length),
                 moduleAddress, dataBytes);

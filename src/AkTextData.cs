@@ -34,7 +34,7 @@ namespace OBRELIA.Easykey.Hybrid
             using (var wtr = new BinaryWriter(output, Encoding.ASCII, true))
             {
                 wtr.Write(MekmTextId);
-                wtr.Write(CodePagesEncodingProvider.Instance.GetEncoding(850).GetBytes($"{_questionText,-90}{NoText,-4}{YesText,-4}"));
+                wtr.Write(AccProtocol.TextEncoding.GetBytes($"{_questionText,-90}{NoText,-4}{YesText,-4}"));
                 wtr.Write(ButtonMode);
                 wtr.Write(ResultMode);
                 wtr.Flush();
