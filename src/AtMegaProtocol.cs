@@ -62,7 +62,7 @@ namespace OBRELIA.Easykey.Hybrid
         }
 
         /// <summary>
-        /// Frame layout: start byte 74, a 16-bit big-endian length, the command byte, the payload,
+        /// Frame layout: start byte 0x4A, a 16-bit big-endian length, the command byte, the payload,
         /// and a checksum over everything after the start byte. The length is set by the caller and
         /// not derived from the payload.
         /// </summary>
@@ -82,7 +82,7 @@ namespace OBRELIA.Easykey.Hybrid
                 1
             ];
 
-            buff[0] = 74;
+            buff[0] = 0x4A;
             buff[1] = (byte) (length / 256);
             buff[2] = (byte) (length % 256);
             buff[3] = (byte) command;

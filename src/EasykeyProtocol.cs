@@ -6,7 +6,7 @@ namespace OBRELIA.Easykey.Hybrid
     public abstract class EasykeyProtocol
     {
         /// <summary>
-        /// Frame layout: start byte 42, a length byte, a 16-bit big-endian module address, the
+        /// Frame layout: start byte 0x2A, a length byte, a 16-bit big-endian module address, the
         /// command, the payload, and a checksum. Addresses above 0xFFFF lose their upper bits.
         /// </summary>
         public static byte[] CreateCommand(MEKCommand command, byte lengthByte, uint moduleAddress, byte[] payload = null)
@@ -24,7 +24,7 @@ namespace OBRELIA.Easykey.Hybrid
                 1
             ];
 
-            buff[0] = 42;
+            buff[0] = 0x2A;
             buff[1] = lengthByte;
             buff[2] = (byte)(moduleAddress / 256);
             buff[3] = (byte)(moduleAddress % 256);

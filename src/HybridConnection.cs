@@ -22,7 +22,6 @@ namespace OBRELIA.Easykey.Hybrid
 
 		private HoldMode _autoHoldMode = HoldMode.Off;
 		private bool _currentlyHolding;
-		private IDisposable? _disposableImplementation;
 		private bool _easykeyInited;
 		private DateTime _lastCommandTime = DateTime.MinValue;
 		private Thread? _holdThread;
@@ -66,8 +65,7 @@ namespace OBRELIA.Easykey.Hybrid
 		
 		public virtual void ActivateAtMegaBootloader()
 		{
-			// The ! has no effect on an enum value; detection never returns null.
-			var bootloaderType = DetectActivatedAtMegaBootloader(false)!;
+			var bootloaderType = DetectActivatedAtMegaBootloader(false);
 			
 			if (IsAtMegaBootloaderType(bootloaderType))
 				return;
@@ -388,7 +386,6 @@ namespace OBRELIA.Easykey.Hybrid
 		public virtual BootloaderType DetectActivatedBootloader()
 		{
 			Log.Debug("DetectActivatedBootloader()");
-			BootloaderType detectActivatedBootloader;
 			try
 			{
 				var oldMaxTries = MaxCommandTries;
@@ -403,8 +400,7 @@ namespace OBRELIA.Easykey.Hybrid
 					MaxCommandTries = oldMaxTries;
 				}
 				Log.Debug("Regular connection / no bootloader");
-				detectActivatedBootloader = BootloaderType.NOT_DETECTED;
-				return detectActivatedBootloader;
+				return BootloaderType.NOT_DETECTED;
 			}
 			catch (ConnectionClosedException)
 			{
@@ -448,16 +444,14 @@ namespace OBRELIA.Easykey.Hybrid
 						Log.Info("Old bootloader detected (a18)");
 						// Capabilities are set only when EasykeyInit has not run yet, so later
 						// calls that depend on Capabilities still work inside the bootloader.
-						if (Capabilities == null) Capabilities = HybridCapabilities.ForVersion(68, 101);
-						detectActivatedBootloader = BootloaderType.OLD;
-						return detectActivatedBootloader;
+						if (Capabilities == null) Capabilities = HybridCapabilities.ForVersion(0x44, 0x65);
+						return BootloaderType.OLD;
 					}
 					if (ContainsTwoTimes(checkString, "a32"))
 					{
 						Log.Info("New bootloader detected (a32)");
-						if (Capabilities == null) Capabilities = HybridCapabilities.ForVersion(70, 16);
-						detectActivatedBootloader = BootloaderType.NEW;
-						return detectActivatedBootloader;
+						if (Capabilities == null) Capabilities = HybridCapabilities.ForVersion(0x46, 0x10);
+						return BootloaderType.NEW;
 					}
 				}
 			}
@@ -469,8 +463,7 @@ namespace OBRELIA.Easykey.Hybrid
 					Stream.SerialPort.BaudRate = oldBaudrate;
 			}
 			Log.Info("No FS-Hybrid bootloader detected, checking for ATmega");
-			detectActivatedBootloader = DetectActivatedAtMegaBootloader(false);
-			return detectActivatedBootloader;
+			return DetectActivatedAtMegaBootloader(false);
 		}
 		
 		/// <summary>
@@ -544,7 +537,7 @@ namespace OBRELIA.Easykey.Hybrid
 		/// </summary>
 		public virtual BootloaderType ActivateHybridBootloader()
 		{
-			var bootloaderType = DetectActivatedBootloader()!;
+			var bootloaderType = DetectActivatedBootloader();
 			if (bootloaderType == BootloaderType.OLD || bootloaderType == BootloaderType.NEW)
 				return bootloaderType;
 
@@ -568,7 +561,7 @@ namespace OBRELIA.Easykey.Hybrid
 				Stream.Write(requestBytes, 0, requestBytes.Length);
 				Thread.Sleep(2000);
 				Stream.ClearInBuffer();
-				bootloaderType = DetectActivatedBootloader()!;
+				bootloaderType = DetectActivatedBootloader();
 				if (bootloaderType == BootloaderType.OLD || bootloaderType == BootloaderType.NEW)
 					return bootloaderType;
 			}
@@ -879,7 +872,7 @@ namespace OBRELIA.Easykey.Hybrid
 		public void WriteEEPromData7Byte(int cellNr, byte[] data)
 		{
 			var requestBytes = HybridProtocol.BuildWriteEEPromData7ByteCommand(ModuleAddress, cellNr, data);
-			var responseBytes = SendRawCommand(requestBytes, false, false, false);
+			SendRawCommand(requestBytes, false, false, false);
 		}
 
 		public void WriteConfigBlock1(int configBlock1Address, ConfigBlock1 block1)
@@ -1010,7 +1003,7 @@ namespace OBRELIA.Easykey.Hybrid
 		public virtual void WriteEEPromData12ByteRaw(int cellNr, byte[] data)
 		{
 			var requestBytes = HybridProtocol.BuildWriteEEPromData12ByteCommand(ModuleAddress, cellNr, data);
-			var responseBytes = SendRawCommand(requestBytes, false, false, false);
+			SendRawCommand(requestBytes, false, false, false);
 		}
 
 		/// <summary>
@@ -1269,7 +1262,7 @@ namespace OBRELIA.Easykey.Hybrid
 						}
 						if (bbLen > 0)
 						{
-							Log.Debug($"Purging bootloader identify string");
+							Log.Debug("Purging bootloader identify string");
 							Array.Copy(response, bbLen, response, 0, requestBytes.Length + 1 - bbLen);
 							Stream.ReadExact(response, requestBytes.Length + 1 - bbLen, bbLen);
 						}
@@ -1328,7 +1321,7 @@ namespace OBRELIA.Easykey.Hybrid
 
 				if (!ack)
 				{
-					System.Threading.Thread.Sleep(1500);
+					Thread.Sleep(1500);
 					if (--rpt == 0) //Abort
 						throw new ModuleErrorException(String.Format("Error transferring firmware at cell {0}/{1}", i,
 							firmwareLines.Count), null);
