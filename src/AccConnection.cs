@@ -143,10 +143,10 @@ namespace OBRELIA.Easykey.Hybrid
                 if (kvString.Length == 0)
                     continue;
                 // The split stops after the first ':', so the value itself may contain colons; a
-                // pair with no colon has no tmp[1] and throws.
-                var tmp = kvString.Split(new[] {':'}, 2);
-                var key = tmp[0];
-                var value = tmp[1];
+                // pair with no colon has no value and throws.
+                var keyAndValue = kvString.Split(new[] {':'}, 2);
+                var key = keyAndValue[0];
+                var value = keyAndValue[1];
                 if (key == "Ver")
                     result.Version = value;
                 else if (key == "EkNr")

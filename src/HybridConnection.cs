@@ -1059,11 +1059,11 @@ namespace OBRELIA.Easykey.Hybrid
 
 			// The 12-byte record holds two 32-bit big-endian values followed by a timestamp at
 			// offset 8. Values above 0x7FFFFFFF overflow int and come out negative.
-			var verifyChecksum = responseData[0] * 0x1000000 + responseData[1] * 0x10000 + responseData[2]*0x100 + responseData[3];
-			var mekmDbId = responseData[4] * 0x1000000 + responseData[5] * 0x10000 + responseData[6]*0x100 + responseData[7];
+			var mekmDbId = responseData[0] * 0x1000000 + responseData[1] * 0x10000 + responseData[2]*0x100 + responseData[3];
+			var updateNr = responseData[4] * 0x1000000 + responseData[5] * 0x10000 + responseData[6]*0x100 + responseData[7];
 			var updateTimestamp = MEKConverter.ParseEKMTime(responseData, 8);
 
-			var result = new MekmMasterEntry(verifyChecksum, mekmDbId, updateTimestamp);
+			var result = new MekmMasterEntry(mekmDbId, updateNr, updateTimestamp);
 			Log.Debug($"ReadMekmMaster DbId={result.MekmDbId}, UpdateNr={result.UpdateNr}, UpdateTimestamp={result.UpdateTimestamp}");
 			return result;
 		}
@@ -1241,7 +1241,7 @@ namespace OBRELIA.Easykey.Hybrid
 
 				var ack = false;
 				
-				for (var line = 1; line <= 6; line++) //Up to 6 tries
+				for (var lineTry = 1; lineTry <= 6; lineTry++) //Up to 6 tries
 				{
 					Stream.Write(requestBytes, 0, requestBytes.Length);
 
@@ -1249,22 +1249,22 @@ namespace OBRELIA.Easykey.Hybrid
 					{
 						//Read the echo of the line plus the follow-up character
 						Stream.ReadExact(response, 0, requestBytes.Length + 1);
-						var line2 = System.Text.Encoding.ASCII.GetString(response, 0, requestBytes.Length + 1);
+						var echo = System.Text.Encoding.ASCII.GetString(response, 0, requestBytes.Length + 1);
 						
-						var bbLen = 0;
+						var identifyLength = 0;
 						// Leading a32 or a18 identify strings mixed into the echo are stripped.
 						// The remaining bytes are moved to the front, and the same number of bytes
 						// is read again to complete the frame.
-						while (line2.StartsWith("a32") || line2.StartsWith("a18"))
+						while (echo.StartsWith("a32") || echo.StartsWith("a18"))
 						{
-							line2 = line2.Substring(3);
-							bbLen += 3;
+							echo = echo.Substring(3);
+							identifyLength += 3;
 						}
-						if (bbLen > 0)
+						if (identifyLength > 0)
 						{
 							Log.Debug("Purging bootloader identify string");
-							Array.Copy(response, bbLen, response, 0, requestBytes.Length + 1 - bbLen);
-							Stream.ReadExact(response, requestBytes.Length + 1 - bbLen, bbLen);
+							Array.Copy(response, identifyLength, response, 0, requestBytes.Length + 1 - identifyLength);
+							Stream.ReadExact(response, requestBytes.Length + 1 - identifyLength, identifyLength);
 						}
 					}
 					catch (ResponseTimeoutException ex)

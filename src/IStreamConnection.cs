@@ -31,7 +31,7 @@ namespace OBRELIA.Easykey.Hybrid
 		/// </summary>
 		string WaitFor(string stringToWaitFor, int timeoutInMs = 2000, System.Text.Encoding encoding = null);
 		void Write(byte[] buffer, int offset, int count);
-		void WriteString(string p);
+		void WriteString(string text);
         void WriteByte(byte b);
     }
 }

@@ -171,9 +171,9 @@ namespace OBRELIA.Easykey.Hybrid
             }
         }
 
-        public void WriteString(string p)
+        public void WriteString(string text)
         {
-            var bytes = Encoding.ASCII.GetBytes(p);
+            var bytes = Encoding.ASCII.GetBytes(text);
             Write(bytes, 0, bytes.Length);
         }
 

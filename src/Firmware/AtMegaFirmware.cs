@@ -59,7 +59,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                 throw new ArgumentException("No matching firmware for hardware type found");
             
             //read and flash the firmware
-            int offsetIntoFile = 0;
+            int pageNo = 0;
             var dataToFlash = new byte[pageSize];
             while (true)
             {
@@ -89,13 +89,13 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                     break;
 
                 //output show some info
-                if (offsetIntoFile % 8 == 0)
+                if (pageNo % 8 == 0)
                 {
                     // Reported every 8th page, measured in pages against highestPage rather than
                     // in bytes.
                     Progress?.Invoke(this, new ProgressEventArgs()
                     {
-                        Progress = offsetIntoFile,
+                        Progress = pageNo,
                         Total = highestPage
                     });
                 }
@@ -103,23 +103,23 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                 //retry writing page here
                 Exception rethrowException = null;
                 const int maxRetries = 3;
-                // Each page gets up to three tries; offsetIntoFile only advances on success, so a
+                // Each page gets up to three tries; pageNo only advances on success, so a
                 // retry rewrites the same page.
                 for (int retries = 0; retries < maxRetries; retries++)
                 {
                     try
                     {
                         //write page to device
-                        conn.AtMegaBootloaderProgramPage( offsetIntoFile, dataToFlash, bootDoubleBuffered );
+                        conn.AtMegaBootloaderProgramPage( pageNo, dataToFlash, bootDoubleBuffered );
                         //move to next page after successful write
-                        offsetIntoFile++;
+                        pageNo++;
                         rethrowException = null;
                     }
                     catch( EasykeyIOException e )
                     {
                         //device went bonkers, page not writen -> these seem to occur intermittently
                         //on first gen hardware, when the page is erased, but not programmed in those cases
-                        Log.Warn( $"Error flashing page {offsetIntoFile}: {e.Message}" );
+                        Log.Warn( $"Error flashing page {pageNo}: {e.Message}" );
                         // A 200 ms pause before retrying gives the device time to recover.
                         conn.Sleep( 200 );
 
@@ -137,7 +137,7 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
             }
 
             //all pages written, execute sketch
-            Log.Info( $"Flashed {offsetIntoFile} pages successfully, starting app..." );
+            Log.Info( $"Flashed {pageNo} pages successfully, starting app..." );
             conn.AtMegaBootloaderStartApp();
 
             //reset the serial port speed, if it is serial & usb

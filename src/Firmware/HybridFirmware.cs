@@ -126,15 +126,15 @@ namespace OBRELIA.Easykey.Hybrid.Firmware
                             conn.Stream.ReadExact(resp, 0, tx.Length + 1);
 
                             // The simultaneously contained identify string that was sent after CC_EN leaves the device, must get removed.
-                            string strDateiZeile = Encoding.ASCII.GetString(resp, 0, tx.Length + 1);
+                            string echo = Encoding.ASCII.GetString(resp, 0, tx.Length + 1);
                             int removedBtLoaderResponse = 0;
                             // Any leading "a32" or "a18" blocks are stripped from the front of the
                             // reply, three characters per block. The count of stripped characters
                             // is how far the real echo was shifted.
-                            while (strDateiZeile.StartsWith("a32") || strDateiZeile.StartsWith("a18"))
+                            while (echo.StartsWith("a32") || echo.StartsWith("a18"))
                             {
                                 removedBtLoaderResponse += 3;
-                                strDateiZeile = strDateiZeile.Substring(3);
+                                echo = echo.Substring(3);
                             }
 
                             if (removedBtLoaderResponse > 0)
