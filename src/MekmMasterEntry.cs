@@ -17,11 +17,10 @@ namespace OBRELIA.Easykey.Hybrid
 
         public override bool Equals(object obj)
         {
-            if (obj is MekmMasterEntry)
+            if (obj is MekmMasterEntry other)
             {
-                var obj2 = (MekmMasterEntry) obj;
                 // Nullable Equals treats two null timestamps as equal.
-                return obj2.MekmDbId == MekmDbId && obj2.UpdateNr == UpdateNr && obj2.UpdateTimestamp.Equals(UpdateTimestamp);
+                return other.MekmDbId == MekmDbId && other.UpdateNr == UpdateNr && other.UpdateTimestamp.Equals(UpdateTimestamp);
             }
             return false;
         }
